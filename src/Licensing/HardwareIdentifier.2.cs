@@ -17,7 +17,7 @@ using App.Licensing;
 internal partial class HardwareIdentifier : LicenseProvider
 {
 
-    private static readonly byte[] EncryptionKey = new byte[32];
+    private static readonly byte[] StringEncryptionKey = new byte[32];
     private static readonly byte[] EncryptionIV = new byte[16];
 
     /// <summary>
@@ -26,9 +26,9 @@ internal partial class HardwareIdentifier : LicenseProvider
     [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     internal static string EncryptString (string text)
     {
-        SymmetricAlgorithm algorithm = LicenseChecker.bae();
+        SymmetricAlgorithm algorithm = LicenseChecker.CreateCipher();
         algorithm.Mode = CipherMode.CBC;
-        ICryptoTransform encryptor = algorithm.CreateEncryptor (EncryptionKey, EncryptionIV);
+        ICryptoTransform encryptor = algorithm.CreateEncryptor (StringEncryptionKey, EncryptionIV);
         MemoryStream output = new MemoryStream ();
         CryptoStream cryptoStream = new CryptoStream (output, encryptor, CryptoStreamMode.Write);
         byte[] data = System.Text.Encoding.Unicode.GetBytes (text);
@@ -143,7 +143,7 @@ internal partial class HardwareIdentifier : LicenseProvider
     }
 
     internal static bool VerifySignature (KeyBlockSet keySet, byte[] data, byte[] signature) {
-        return keySet.CCDJBDCONJNPDBLHLJEDMOHBAIOBEBNONNCN(data, signature);
+        return keySet.VerifyEncodedSignature(data, signature);
     }
 
     internal static byte[] ReadFileBytes (string path){
@@ -178,7 +178,7 @@ internal partial class HardwareIdentifier : LicenseProvider
     private static string ReadAlternateStream (string path, string streamName){
         // The arguments mean generic read access, shared read, and open only if the stream exists
         // (3). 0xFFFFFFFF is the invalid-handle value, which leads to the exception below.
-        UInt32 handle=CreateFile(path+LicenseChecker.DecodeString(3496)+streamName, 0x80000000, 1, IntPtr.Zero, 3, 0, IntPtr.Zero);
+        UInt32 handle=CreateFile(path+LicenseChecker.DecodeString(3496)+streamName, 0x80000000, 1u, IntPtr.Zero, 3u, 0u, IntPtr.Zero);
         if (handle!=0xFFFFFFFF){
             UInt32 size=GetFileSize(handle, IntPtr.Zero);
             Byte[] buffer=new Byte[size];
@@ -196,7 +196,7 @@ internal partial class HardwareIdentifier : LicenseProvider
         byte[] bytes=System.Text.Encoding.ASCII.GetBytes(content);
         // The arguments mean generic write access, shared write, and create-always (2), so an
         // existing stream is overwritten.
-        uint handle=CreateFile(path+LicenseChecker.DecodeString(3496)+streamName, 0x40000000, 2, IntPtr.Zero, 2, 0, IntPtr.Zero);
+        uint handle=CreateFile(path+LicenseChecker.DecodeString(3496)+streamName, 0x40000000, 2u, IntPtr.Zero, 2u, 0u, IntPtr.Zero);
         bool ok=WriteFile(handle, bytes, (uint) bytes.Length, ref written, IntPtr.Zero);
         CloseHandle(handle);
         // 33 is returned when the write fails, so it is kept apart from the byte count.
@@ -316,7 +316,7 @@ internal partial class HardwareIdentifier : LicenseProvider
                               if (i>0) formatted+=LicenseChecker.DecodeString(2164);
                               formatted+=physical.Substring(i*2, 2);
                             }
-                            byte[] hash=LicenseChecker.baf (System.Text.Encoding.Unicode.GetBytes(formatted));
+                            byte[] hash=LicenseChecker.HashData (System.Text.Encoding.Unicode.GetBytes(formatted));
                             // The hash key is bytes 3 and 11 of the hash, formatted and joined.
                             // Adding a key that is already present can throw, and the catch around
                             // this block absorbs that.

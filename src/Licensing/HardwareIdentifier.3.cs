@@ -50,7 +50,7 @@ namespace Licensing
 							binaryReader.Close();
 							// Blocks are read in a fixed order from one running offset, so
 							// reordering these lines breaks the key.
-							HardwareIdentifier.LicenseInfo.Keys = new HardwareIdentifier.KeyBlockSet(1024U);
+							HardwareIdentifier.LicenseInfo.Keys = new HardwareIdentifier.KeyBlockSet(1024);
 							int offset = 0;
 							HardwareIdentifier.LicenseInfo.Keys.Modulus = new HardwareIdentifier.KeyBlock(HardwareIdentifier.LicenseInfo.ReadBlock(ref offset, keyData));
 							HardwareIdentifier.LicenseInfo.Keys.Exponent = new HardwareIdentifier.KeyBlock(HardwareIdentifier.LicenseInfo.ReadBlock(ref offset, keyData));
@@ -58,12 +58,12 @@ namespace Licensing
 							// byte of decrypted data remains after modulus and exponent.
 							if (offset < keyData.Length - 1)
 							{
-								HardwareIdentifier.LicenseInfo.Keys.P = new HardwareIdentifier.KeyBlock(HardwareIdentifier.LicenseInfo.ReadBlock(ref offset, keyData));
-								HardwareIdentifier.LicenseInfo.Keys.Q = new HardwareIdentifier.KeyBlock(HardwareIdentifier.LicenseInfo.ReadBlock(ref offset, keyData));
-								HardwareIdentifier.LicenseInfo.Keys.DP = new HardwareIdentifier.KeyBlock(HardwareIdentifier.LicenseInfo.ReadBlock(ref offset, keyData));
-								HardwareIdentifier.LicenseInfo.Keys.DQ = new HardwareIdentifier.KeyBlock(HardwareIdentifier.LicenseInfo.ReadBlock(ref offset, keyData));
-								HardwareIdentifier.LicenseInfo.Keys.InverseQ = new HardwareIdentifier.KeyBlock(HardwareIdentifier.LicenseInfo.ReadBlock(ref offset, keyData));
-								HardwareIdentifier.LicenseInfo.Keys.D = new HardwareIdentifier.KeyBlock(HardwareIdentifier.LicenseInfo.ReadBlock(ref offset, keyData));
+								HardwareIdentifier.LicenseInfo.Keys.PrimeP = new HardwareIdentifier.KeyBlock(HardwareIdentifier.LicenseInfo.ReadBlock(ref offset, keyData));
+								HardwareIdentifier.LicenseInfo.Keys.PrimeQ = new HardwareIdentifier.KeyBlock(HardwareIdentifier.LicenseInfo.ReadBlock(ref offset, keyData));
+								HardwareIdentifier.LicenseInfo.Keys.ExponentP = new HardwareIdentifier.KeyBlock(HardwareIdentifier.LicenseInfo.ReadBlock(ref offset, keyData));
+								HardwareIdentifier.LicenseInfo.Keys.ExponentQ = new HardwareIdentifier.KeyBlock(HardwareIdentifier.LicenseInfo.ReadBlock(ref offset, keyData));
+								HardwareIdentifier.LicenseInfo.Keys.Coefficient = new HardwareIdentifier.KeyBlock(HardwareIdentifier.LicenseInfo.ReadBlock(ref offset, keyData));
+								HardwareIdentifier.LicenseInfo.Keys.PrivateExponent = new HardwareIdentifier.KeyBlock(HardwareIdentifier.LicenseInfo.ReadBlock(ref offset, keyData));
 							}
 						}
 					}

@@ -4,21 +4,10 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Reflection;
 using System.Linq;
-using Autodesk.AutoCAD.Runtime;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Publishing;
-using Autodesk.AutoCAD.PlottingServices;
-using Autodesk.AutoCAD.Windows;
-using Autodesk.AutoCAD.Windows.Data;
 using System.IO;
 using System.Xml.Serialization;
-using Autodesk.AutoCAD.Colors;
 using System.Text;
 using System.Security.Cryptography;
-using Autodesk.AutoCAD.BoundaryRepresentation;
 using System.IO.Compression;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
@@ -41,19 +30,19 @@ namespace Licensing
 			{
 				if ((DateTime.Now - this.CreatedAt).TotalSeconds > (double)this.MaxAgeSeconds)
 				{
-					if (LicenseRuntime.RuntimeSession.GetCurrent().SuppressNotifications)
+					if (LicenseRuntime.RuntimeSession.GetInstance().SuppressNotifications)
 					{
-						LicenseRuntime.RuntimeSession.GetCurrent().Status = LicenseRuntime.LicenseStatus.Expired;
+						LicenseRuntime.RuntimeSession.GetInstance().Status = LicenseRuntime.LicenseStatus.Expired;
 					}
 					else
 					{
-						if (LicenseRuntime.RuntimeSession.GetCurrent().GetUsageMode() == LicenseRuntime.UsageMode.HDD)
+						if (LicenseRuntime.RuntimeSession.GetInstance().GetUsageMode() == LicenseRuntime.UsageMode.HDD)
 						{
-							LicenseRuntime.RuntimeSession.GetCurrent().ShowStatus(LicenseRuntime.LicenseStatus.Expired);
+							LicenseRuntime.RuntimeSession.GetInstance().ShowStatus(LicenseRuntime.LicenseStatus.Expired);
 						}
-						if (LicenseRuntime.RuntimeSession.GetCurrent().GetUsageMode() == LicenseRuntime.UsageMode.ExternalAssembly)
+						if (LicenseRuntime.RuntimeSession.GetInstance().GetUsageMode() == LicenseRuntime.UsageMode.ExternalAssembly)
 						{
-							LicenseRuntime.RuntimeSession.GetCurrent().RaiseStatus(LicenseRuntime.LicenseStatus.Expired);
+							LicenseRuntime.RuntimeSession.GetInstance().RaiseStatus(LicenseRuntime.LicenseStatus.Expired);
 						}
 					}
 					this.StopReminder();
@@ -81,7 +70,7 @@ namespace Licensing
 					if (response != null && response.Length >= 8)
 					{
 						byte[] decrypted = new byte[0];
-						SymmetricAlgorithm symmetricAlgorithm = App.Licensing.LicenseChecker.CreateAlgorithm();
+						SymmetricAlgorithm symmetricAlgorithm = App.Licensing.LicenseChecker.CreateCipher();
 						symmetricAlgorithm.Mode = CipherMode.CBC;
 						// CreateDecryptor takes (key, IV): KeyMaterial is the key and
 						// EncryptionKey is the IV.
@@ -515,19 +504,19 @@ namespace Licensing
 				{
 					// With notifications suppressed, only the status is set. Otherwise HDD mode
 					// shows it and ExternalAssembly mode raises it; other modes get neither.
-					if (LicenseRuntime.RuntimeSession.GetCurrent().SuppressNotifications)
+					if (LicenseRuntime.RuntimeSession.GetInstance().SuppressNotifications)
 					{
-						LicenseRuntime.RuntimeSession.GetCurrent().Status = LicenseRuntime.LicenseStatus.Expired;
+						LicenseRuntime.RuntimeSession.GetInstance().Status = LicenseRuntime.LicenseStatus.Expired;
 					}
 					else
 					{
-						if (LicenseRuntime.RuntimeSession.GetCurrent().GetUsageMode() == LicenseRuntime.UsageMode.HDD)
+						if (LicenseRuntime.RuntimeSession.GetInstance().GetUsageMode() == LicenseRuntime.UsageMode.HDD)
 						{
-							LicenseRuntime.RuntimeSession.GetCurrent().ShowStatus(LicenseRuntime.LicenseStatus.Expired);
+							LicenseRuntime.RuntimeSession.GetInstance().ShowStatus(LicenseRuntime.LicenseStatus.Expired);
 						}
-						if (LicenseRuntime.RuntimeSession.GetCurrent().GetUsageMode() == LicenseRuntime.UsageMode.ExternalAssembly)
+						if (LicenseRuntime.RuntimeSession.GetInstance().GetUsageMode() == LicenseRuntime.UsageMode.ExternalAssembly)
 						{
-							LicenseRuntime.RuntimeSession.GetCurrent().RaiseStatus(LicenseRuntime.LicenseStatus.Expired);
+							LicenseRuntime.RuntimeSession.GetInstance().RaiseStatus(LicenseRuntime.LicenseStatus.Expired);
 						}
 					}
 					// The timer is stopped first so no further tick runs while the session is torn

@@ -8,13 +8,8 @@ using System.Runtime.CompilerServices;
 using System.Management;
 using Microsoft.Win32;
 
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Runtime;
 using System.ServiceModel;
 using Timer = System.Threading.Timer;
-using Ellipse = Autodesk.AutoCAD.DatabaseServices.Ellipse;
-using Acad = Autodesk.AutoCAD.ApplicationServices.Application;
 using Form = System.Windows.Forms.Form;
 
 namespace Licensing

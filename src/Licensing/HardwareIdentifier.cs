@@ -1,5 +1,5 @@
 using App.Licensing;
-using f;
+using Resources;
 using System;
 using System.Collections;
 using System.ComponentModel;
@@ -191,13 +191,13 @@ namespace Licensing
 		internal static string FormatLicenseError(string fileName)
 		{
 			string directory = HardwareIdentifier.ResolveLicenseDirectory(LicenseManager.CurrentContext);
-			return string.Format(LicenseChecker.DecodeString(3928), directory, Type.GetTypeFromHandle(Resolver.e53w34m968awCm9P85taUZe(33554537)).Assembly.GetName().Name + LicenseChecker.DecodeString(884) + fileName);
+			return string.Format(LicenseChecker.DecodeString(3928), directory, Type.GetTypeFromHandle(Resolver.ResolveTypeHandle(33554537)).Assembly.GetName().Name + LicenseChecker.DecodeString(884) + fileName);
 		}
 
 		internal static string FormatLicenseWarning(string fileName)
 		{
 			string directory = HardwareIdentifier.ResolveLicenseDirectory(LicenseManager.CurrentContext);
-			return string.Format(LicenseChecker.DecodeString(3932), directory, Type.GetTypeFromHandle(Resolver.e53w34m968awCm9P85taUZe(33554537)).Assembly.GetName().Name + LicenseChecker.DecodeString(884) + fileName);
+			return string.Format(LicenseChecker.DecodeString(3932), directory, Type.GetTypeFromHandle(Resolver.ResolveTypeHandle(33554537)).Assembly.GetName().Name + LicenseChecker.DecodeString(884) + fileName);
 		}
 
 		/// <summary>
@@ -206,7 +206,7 @@ namespace Licensing
 		/// </summary>
 		internal static string FormatTempFileError(string fileName)
 		{
-			return string.Format(LicenseChecker.DecodeString(3928), Path.GetTempPath(), Type.GetTypeFromHandle(Resolver.e53w34m968awCm9P85taUZe(33554537)).Assembly.GetName().Name + LicenseChecker.DecodeString(884) + fileName);
+			return string.Format(LicenseChecker.DecodeString(3928), Path.GetTempPath(), Type.GetTypeFromHandle(Resolver.ResolveTypeHandle(33554537)).Assembly.GetName().Name + LicenseChecker.DecodeString(884) + fileName);
 		}
 
 		internal static string ComputeHash(string text)
@@ -216,7 +216,7 @@ namespace Licensing
 			// Encoding.Default is the machine's ANSI code page. Non-ASCII text can give different
 			// bytes, and so a different hash, on machines with different regional settings.
 			byte[] bytes = Encoding.Default.GetBytes(text);
-			byte[] hash = LicenseChecker.baf(bytes);
+			byte[] hash = LicenseChecker.HashData(bytes);
 			// BitConverter.ToString yields uppercase hex pairs joined by '-', for example "0A-FF".
 			return BitConverter.ToString(hash).Replace(LicenseChecker.DecodeString(2164), string.Empty);
 		}
@@ -230,16 +230,16 @@ namespace Licensing
 			string path = null;
 			if (context != null)
 			{
-				ITypeResolutionService resolver = (ITypeResolutionService)context.GetService(Type.GetTypeFromHandle(Resolver.e53w34m968awCm9P85taUZe(16777636)));
-				if (resolver != null) path = Path.GetDirectoryName(resolver.GetPathOfAssembly(Type.GetTypeFromHandle(Resolver.e53w34m968awCm9P85taUZe(33554537)).Assembly.GetName()));
+				ITypeResolutionService resolver = (ITypeResolutionService)context.GetService(Type.GetTypeFromHandle(Resolver.ResolveTypeHandle(16777636)));
+				if (resolver != null) path = Path.GetDirectoryName(resolver.GetPathOfAssembly(Type.GetTypeFromHandle(Resolver.ResolveTypeHandle(33554537)).Assembly.GetName()));
 			}
 			// A path from the design-time resolver takes precedence over the runtime location.
 			if (path != null) return path;
-			path = Type.GetTypeFromHandle(Resolver.e53w34m968awCm9P85taUZe(33554537)).Assembly.CodeBase;
+			path = Type.GetTypeFromHandle(Resolver.ResolveTypeHandle(33554537)).Assembly.CodeBase;
 			if (path.StartsWith(LicenseChecker.DecodeString(3936)))
 				path = path.Replace(LicenseChecker.DecodeString(3936), string.Empty);
 			else
-				path = Type.GetTypeFromHandle(Resolver.e53w34m968awCm9P85taUZe(33554537)).Module.FullyQualifiedName;
+				path = Type.GetTypeFromHandle(Resolver.ResolveTypeHandle(33554537)).Module.FullyQualifiedName;
 			return Path.GetDirectoryName(path);
 		}
 
@@ -349,11 +349,16 @@ namespace Licensing
 			}
 			else
 			{
-				// The synchronous path clears the busy flag only after the check returns. An
-				// exception from the check leaves the flag set, so later calls receive a
-				// ProxyLicense.
-				result = this.bfr(context, type, instance, allowExceptions, false, false, false, string.Empty, string.Empty, null, false, false, false);
-				HardwareIdentifier.IsLicenseBusy = false;
+				// The synchronous path clears the busy flag when the check ends, also when it
+				// throws, so a refused check is not followed by ProxyLicenses for later calls.
+				try
+				{
+					result = this.bfr(context, type, instance, allowExceptions, false, false, false, string.Empty, string.Empty, null, false, false, false);
+				}
+				finally
+				{
+					HardwareIdentifier.IsLicenseBusy = false;
+				}
 				LicenseRuntime.RuntimeSession.JFAHGDCLLGJFEOLLOCBBPHMLNNOBAEOBIGHA();
 				return result;
 			}
@@ -374,7 +379,7 @@ namespace Licensing
 				try
 				{
 					Monitor.Enter(lockObject = HardwareIdentifier.SyncRoot, ref lockTaken);
-					new HardwareIdentifier().bfr(null, Type.GetTypeFromHandle(Resolver.e53w34m968awCm9P85taUZe(33554545)), (object)true, true, false, false, false, string.Empty, string.Empty, null, false, false, false);
+					new HardwareIdentifier().bfr(null, Type.GetTypeFromHandle(Resolver.ResolveTypeHandle(33554545)), (object)true, true, false, false, false, string.Empty, string.Empty, null, false, false, false);
 					LicenseRuntime.RuntimeSession.JFAHGDCLLGJFEOLLOCBBPHMLNNOBAEOBIGHA();
 				}
 				finally

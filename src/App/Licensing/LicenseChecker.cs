@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
+using System.Text;
 
 namespace App.Licensing
 {
@@ -11,6 +12,33 @@ namespace App.Licensing
         private static readonly byte[] DecryptionKey = new byte[32];
 
         private static readonly byte[] DecryptionIv = new byte[16];
+
+        private static byte[] azl = new byte[0];
+
+        private static byte[] azk = new byte[0];
+
+        internal static SymmetricAlgorithm CreateCipher()
+        {
+            return Aes.Create();
+        }
+
+        internal static byte[] HashData(byte[] data)
+        {
+            using (MD5 md5 = MD5.Create())
+            {
+                return md5.ComputeHash(data);
+            }
+        }
+
+        private static object bam(Assembly assembly)
+        {
+            return assembly.GetName();
+        }
+
+        private static byte[] bar(string text)
+        {
+            return Encoding.UTF8.GetBytes(text);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static bool ValidateLicense(int e)
@@ -38,7 +66,7 @@ namespace App.Licensing
                     }
                 }
 
-                SymmetricAlgorithm algorithm = bae();
+                SymmetricAlgorithm algorithm = CreateCipher();
                 algorithm.Mode = CipherMode.CBC;
                 ICryptoTransform decryptor = algorithm.CreateDecryptor(DecryptionKey, iv);
                 MemoryStream output = new MemoryStream();
