@@ -384,7 +384,8 @@ namespace Licensing
 				try
 				{
 					Monitor.Enter(HardwareIdentifier.ActivationSession.Sessions, ref flag);
-					foreach (KeyValuePair<string, HardwareIdentifier.ActivationSession> keyValuePair in HardwareIdentifier.ActivationSession.Sessions)
+					// A snapshot: a session whose time is up ends itself and leaves Sessions.
+					foreach (KeyValuePair<string, HardwareIdentifier.ActivationSession> keyValuePair in new List<KeyValuePair<string, HardwareIdentifier.ActivationSession>>(HardwareIdentifier.ActivationSession.Sessions))
 					{
 						keyValuePair.Value.ValidateWithServer(state);
 					}
