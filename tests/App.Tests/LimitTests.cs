@@ -60,8 +60,8 @@ namespace App.Tests
             Start(license, new UsageState { IssueDate = DateTime.Today.AddDays(2) }, typeof(DateMarker));
             WaitFor(() => Session.GetStatus() == LicenseRuntime.LicenseStatus.DebuggerDetected);
 
-            license.DateSetting30 = DateTime.Today;
-            Start(license, new UsageState(), typeof(DateMarker));
+            // The first task still ticks with its own licence, so this one gets another.
+            Start(new HardwareIdentifier.LicenseInfo { FlagSetting29 = true, CheckDebugger = true, DateSetting30 = DateTime.Today }, new UsageState(), typeof(DateMarker));
             WaitFor(() => Session.GetStatus() == LicenseRuntime.LicenseStatus.DebuggerDetected);
         }
 
