@@ -311,8 +311,8 @@ namespace Licensing
 			int num2;
 			// maxValue - minValue overflowed int. For example, -2000000000 to 2000000000 gives a
 			// span of 4000000000. This path uses the full unsigned 32-bit draw times 1/2^32 and
-			// computes the span in long.
-			if ((num2 = maxValue - minValue) < 0) return minValue + (int)(2.3283064365386963E-10 * (double)(this.RngStateD = (this.RngStateD ^ this.RngStateD >> 19 ^ (num ^ num >> 8))) * ((long)maxValue - (long)minValue));
+			// computes the span and the sum in long.
+			if ((num2 = maxValue - minValue) < 0) return (int)(minValue + (long)(2.3283064365386963E-10 * (double)(this.RngStateD = (this.RngStateD ^ this.RngStateD >> 19 ^ (num ^ num >> 8))) * ((long)maxValue - (long)minValue)));
 			return minValue + (int)(4.656612873077393E-10 * (double)(2147483647 & (int)(this.RngStateD = (this.RngStateD ^ this.RngStateD >> 19 ^ (num ^ num >> 8)))) * (double)num2);
 		}
 

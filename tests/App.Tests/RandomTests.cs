@@ -43,11 +43,16 @@ namespace App.Tests
         public void NextRandomRangeStaysInRangeAlsoPastIntMaxValue()
         {
             HardwareIdentifier random = Seeded(11);
+            int highest = int.MinValue;
             for (int i = 0; i < 1000; i++)
             {
                 Assert.InRange(random.NextRandomRange(-5, 5), -5, 5);
-                Assert.InRange(random.NextRandomRange(-2000000000, 2000000000), -2000000000, 2000000000);
+                int wide = random.NextRandomRange(-2000000000, 2000000000);
+                Assert.InRange(wide, -2000000000, 2000000000);
+                highest = Math.Max(highest, wide);
             }
+            // The upper half of a span past int.MaxValue is reached too.
+            Assert.True(highest > 1000000000, highest.ToString());
             Assert.ThrowsAny<Exception>(() => random.NextRandomRange(5, 4));
         }
     }
