@@ -30,8 +30,7 @@ namespace Licensing
 		/// </summary>
 		private const double HalfNextScale = 2.3283064365386963E-10;
 		/// <summary>
-		/// SeedA to SeedC repeat the literals in SeedRandom. Changing only these constants leaves
-		/// the generator's sequence unchanged.
+		/// SeedA to SeedC are the fixed state words that SeedRandom puts beside the seed.
 		/// </summary>
 		private const uint SeedA = 842502087u;
 		private const uint SeedB = 3579807591u;
@@ -250,9 +249,9 @@ namespace Licensing
 		internal void SeedRandom(int seed)
 		{
 			this.RngStateA = (uint)seed;
-			this.RngStateB = 842502087u;
-			this.RngStateC = 3579807591u;
-			this.RngStateD = 273326509u;
+			this.RngStateB = SeedA;
+			this.RngStateC = SeedB;
+			this.RngStateD = SeedC;
 		}
 
 		/// <summary>
@@ -284,7 +283,7 @@ namespace Licensing
 			this.RngStateA = this.RngStateB;
 			this.RngStateB = this.RngStateC;
 			this.RngStateC = this.RngStateD;
-			return (int)(4.656612873077393E-10 * (double)(2147483647 & (int)(this.RngStateD = (this.RngStateD ^ this.RngStateD >> 19 ^ (num ^ num >> 8)))) * (double)maxValue);
+			return (int)(NextScale * (double)(int.MaxValue & (int)(this.RngStateD = (this.RngStateD ^ this.RngStateD >> 19 ^ (num ^ num >> 8)))) * (double)maxValue);
 		}
 
 		/// <summary>
@@ -293,9 +292,9 @@ namespace Licensing
 		/// </summary>
 		internal int NextRandomRange(int minValue, int maxValue)
 		{
-			int num = this.NextRandomInRange(minValue, maxValue);
-			if (num < minValue || num > maxValue) return maxValue;
-			return num;
+			int value = this.NextRandomInRange(minValue, maxValue);
+			if (value < minValue || value > maxValue) return maxValue;
+			return value;
 		}
 
 		/// <summary>
@@ -308,12 +307,12 @@ namespace Licensing
 			this.RngStateA = this.RngStateB;
 			this.RngStateB = this.RngStateC;
 			this.RngStateC = this.RngStateD;
-			int num2;
+			int span;
 			// maxValue - minValue overflowed int. For example, -2000000000 to 2000000000 gives a
 			// span of 4000000000. This path uses the full unsigned 32-bit draw times 1/2^32 and
 			// computes the span and the sum in long.
-			if ((num2 = maxValue - minValue) < 0) return (int)(minValue + (long)(2.3283064365386963E-10 * (double)(this.RngStateD = (this.RngStateD ^ this.RngStateD >> 19 ^ (num ^ num >> 8))) * ((long)maxValue - (long)minValue)));
-			return minValue + (int)(4.656612873077393E-10 * (double)(2147483647 & (int)(this.RngStateD = (this.RngStateD ^ this.RngStateD >> 19 ^ (num ^ num >> 8)))) * (double)num2);
+			if ((span = maxValue - minValue) < 0) return (int)(minValue + (long)(HalfNextScale * (double)(this.RngStateD = (this.RngStateD ^ this.RngStateD >> 19 ^ (num ^ num >> 8))) * ((long)maxValue - (long)minValue)));
+			return minValue + (int)(NextScale * (double)(int.MaxValue & (int)(this.RngStateD = (this.RngStateD ^ this.RngStateD >> 19 ^ (num ^ num >> 8)))) * (double)span);
 		}
 
 		/// <summary>
