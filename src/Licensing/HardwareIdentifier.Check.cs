@@ -198,7 +198,7 @@ namespace Licensing
 		/// The first network adapter's address in hex, read through GetAdaptersInfo; empty when
 		/// there is none.
 		/// </summary>
-		internal static string bhn()
+		internal static string ReadAdapterAddress()
 		{
 			long size = 0;
 			HardwareIdentifier.GetAdaptersInfo(IntPtr.Zero, ref size);

@@ -252,9 +252,9 @@ internal partial class HardwareIdentifier : LicenseProvider
     private static string ReadDiskSerial(){
         if (!DiskQueried){
             try{
-                // bhn is tried first. The management query runs only when bhn returns an empty
-                // string.
-                string serial=bhn();
+                // ReadAdapterAddress is tried first. The management query runs only when it
+                // returns an empty string.
+                string serial=ReadAdapterAddress();
                 if (serial.Length==0){
                   serial=string.Empty;
                   System.Management.ManagementClass wmiClass = new System.Management.ManagementClass(LicenseChecker.DecodeString(4068));
@@ -280,13 +280,13 @@ internal partial class HardwareIdentifier : LicenseProvider
     }
 
     internal static bool IsKnownMacHash (string hash) {
-        // FeatureFlags is filled as a side effect of ReadMacAddress, so this returns false until
+        // MacHashes is filled as a side effect of ReadMacAddress, so this returns false until
         // that method has run.
-        if (FeatureFlags.Contains(hash)) return true; return false;
+        if (MacHashes.Contains(hash)) return true; return false;
     }
 
     private static string ReadMacAddress(){
-        if (!HasClientSecret){
+        if (!MacQueried){
             try{
                 System.Collections.Generic.List<string> adapterMacs= new System.Collections.Generic.List<string> ();
                 System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher(LicenseChecker.DecodeString(4080));
@@ -322,7 +322,7 @@ internal partial class HardwareIdentifier : LicenseProvider
                             // this block absorbs that.
                             string hashKey = hash[3].ToString(LicenseChecker.DecodeString(4020));
                             hashKey+=hash[11].ToString(LicenseChecker.DecodeString(4020));
-                          FeatureFlags.Add(hashKey, hashKey);}
+                          MacHashes.Add(hashKey, hashKey);}
                         }
                       }catch{}
                       if (adapterMacs.Contains(physical)){
@@ -351,7 +351,7 @@ internal partial class HardwareIdentifier : LicenseProvider
             }
             // This flag marks the lookup as done, so later calls return the cached value without
             // querying again.
-            HasClientSecret=true;
+            MacQueried=true;
             if (CachedMacAddress==string.Empty) CachedMacAddress="";
         }
         return CachedMacAddress;
@@ -405,11 +405,11 @@ internal partial class HardwareIdentifier : LicenseProvider
 
 
     private static string ReadProcessorIdentity(){
-        if (!HasEdition){
+        if (!ProcessorQueried){
             try{
                 // The flag is set before the query, so a failed query is not retried and leaves an
                 // empty string.
-                HasEdition=true;
+                ProcessorQueried=true;
                 System.Management.ManagementObjectCollection instances = QueryWmiInstances(LicenseChecker.DecodeString(4096));
                 CachedProcessorIdentity=GetFirstPropertyValue(instances, LicenseChecker.DecodeString(4060))+GetFirstPropertyValue(instances, LicenseChecker.DecodeString(4100))+GetFirstPropertyValue(instances, LicenseChecker.DecodeString(4104))+GetFirstPropertyValue(instances, LicenseChecker.DecodeString(508));
             } catch {
@@ -421,9 +421,9 @@ internal partial class HardwareIdentifier : LicenseProvider
 
 
     private static string ReadSystemUuid(){
-        if (!HasRegion){
+        if (!SystemUuidQueried){
             try{
-                HasRegion=true;
+                SystemUuidQueried=true;
                 CachedSystemUuid=QueryWmiProperty(LicenseChecker.DecodeString(4108), LicenseChecker.DecodeString(4064));
             } catch {
                 CachedSystemUuid="";
