@@ -143,13 +143,13 @@ namespace Licensing
 		}
 
 		[DllImport("user32.dll", EntryPoint = "EnableWindow")]
-		internal static extern bool EnableWindow(IntPtr p0, bool p1);
+		internal static extern bool EnableWindow(IntPtr hWnd, bool bEnable);
 
 		[DllImport("kernel32.dll", EntryPoint = "GetModuleFileName", SetLastError = true)]
-		public static extern uint GetModuleFileName([In] IntPtr p0, [Out] StringBuilder p1, [In][MarshalAs(UnmanagedType.U4)] int p2);
+		public static extern uint GetModuleFileName([In] IntPtr hModule, [Out] StringBuilder lpFilename, [In][MarshalAs(UnmanagedType.U4)] int nSize);
 
 		[DllImport("kernel32.dll", EntryPoint = "TerminateProcess", CharSet = CharSet.Auto, SetLastError = true)]
-		internal static extern bool TerminateProcess(IntPtr p0, int p1);
+		internal static extern bool TerminateProcess(IntPtr hProcess, int uExitCode);
 
 		[DllImport("kernel32.dll", EntryPoint = "GetCurrentProcess", CharSet = CharSet.Ansi, SetLastError = true)]
 		internal static extern IntPtr GetCurrentProcess();
@@ -163,25 +163,25 @@ namespace Licensing
 		}
 
 		[DllImport("iphlpapi.dll", EntryPoint = "GetAdaptersInfo", CharSet = CharSet.Ansi)]
-		internal static extern int GetAdaptersInfo(IntPtr p0, ref long p1);
+		internal static extern int GetAdaptersInfo(IntPtr pAdapterInfo, ref long pOutBufLen);
 
 		[DllImport("kernel32", EntryPoint = "GetFileSize", SetLastError = true)]
-		private static extern uint GetFileSize(uint p0, IntPtr p1);
+		private static extern uint GetFileSize(uint hFile, IntPtr lpFileSizeHigh);
 
 		[DllImport("kernel32", EntryPoint = "ReadFile", SetLastError = true)]
-		private static extern uint ReadFile(uint p0, byte[] p1, uint p2, ref uint p3, IntPtr p4);
+		private static extern uint ReadFile(uint hFile, byte[] lpBuffer, uint nNumberOfBytesToRead, ref uint lpNumberOfBytesRead, IntPtr lpOverlapped);
 
 		[DllImport("kernel32", EntryPoint = "CreateFile", SetLastError = true)]
-		private static extern uint CreateFile(string p0, uint p1, uint p2, IntPtr p3, uint p4, uint p5, IntPtr p6);
+		private static extern uint CreateFile(string lpFileName, uint dwDesiredAccess, uint dwShareMode, IntPtr lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, IntPtr hTemplateFile);
 
 		[DllImport("kernel32.dll", EntryPoint = "CreateFile")]
-		private static extern IntPtr CreateFile(string p0, uint p1, int p2, IntPtr p3, int p4, int p5, IntPtr p6);
+		private static extern IntPtr CreateFile(string lpFileName, uint dwDesiredAccess, int dwShareMode, IntPtr lpSecurityAttributes, int dwCreationDisposition, int dwFlagsAndAttributes, IntPtr hTemplateFile);
 
 		[DllImport("kernel32.dll", EntryPoint = "WriteFile", SetLastError = true)]
-		private static extern bool WriteFile(uint p0, byte[] p1, uint p2, ref uint p3, IntPtr p4);
+		private static extern bool WriteFile(uint hFile, byte[] lpBuffer, uint nNumberOfBytesToWrite, ref uint lpNumberOfBytesWritten, IntPtr lpOverlapped);
 
 		[DllImport("kernel32.dll", EntryPoint = "CloseHandle", SetLastError = true)]
-		private static extern bool CloseHandle(uint p0);
+		private static extern bool CloseHandle(uint hObject);
 
 		/// <summary>
 		/// The directory comes from ResolveLicenseDirectory for the current license context, so at
