@@ -318,14 +318,14 @@ namespace Licensing
         }
         internal class LicenseActivator
         {
-            private object activationService;
-            public LicenseActivator(string e)
+            private HardwareIdentifier.ActivationService activationService;
+            public LicenseActivator(string url)
             {
-                this.activationService = new HardwareIdentifier.ActivationService(e);
+                this.activationService = new HardwareIdentifier.ActivationService(url);
             }
-            public byte[] Activate2(byte[] e)
+            public byte[] Activate2(byte[] request)
             {
-                return ((HardwareIdentifier.ActivationService)this.activationService).Activate(e);
+                return this.activationService.Activate(request);
             }
         }
         [GeneratedCode("wsdl", "2.0.50727.42")]
@@ -336,9 +336,9 @@ namespace Licensing
         {
             private System.Threading.SendOrPostCallback activateCompletedCallback;
             private HardwareIdentifier.ActivateCompletedHandler activateCompleted;
-            public ActivationService(string e)
+            public ActivationService(string url)
             {
-                this.Url = e;
+                this.Url = url;
             }
             public event HardwareIdentifier.ActivateCompletedHandler ActivateCompleted
             {
@@ -371,53 +371,50 @@ namespace Licensing
             [System.Web.Services.Protocols.SoapDocumentMethod("http://tempuri.org/Activate", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
             public byte[] Activate([XmlElement(DataType = "base64Binary")] byte[] license)
             {
-                string @as = LicenseChecker.DecodeString(4652);
-                object[] e = this.Invoke(@as, new object[]
+                object[] results = this.Invoke(LicenseChecker.DecodeString(4652), new object[]
 				{
 					license
 				});
-                return (byte[])e[0];
+                return (byte[])results[0];
             }
-            public IAsyncResult BeginActivate(byte[] e, AsyncCallback x, object y)
+            public IAsyncResult BeginActivate(byte[] license, AsyncCallback callback, object asyncState)
             {
-                string @do = LicenseChecker.DecodeString(4652);
-                return base.BeginInvoke(@do, new object[]
+                return base.BeginInvoke(LicenseChecker.DecodeString(4652), new object[]
 				{
-					e
-				}, x, y);
+					license
+				}, callback, asyncState);
             }
-            public byte[] EndActivate(IAsyncResult e)
+            public byte[] EndActivate(IAsyncResult asyncResult)
             {
-                object[] x = base.EndInvoke(e);
-                return (byte[])x[0];
+                object[] results = base.EndInvoke(asyncResult);
+                return (byte[])results[0];
             }
-            public void ActivateAsync(byte[] e)
+            public void ActivateAsync(byte[] license)
             {
-                this.ActivateAsync(e, null);
+                this.ActivateAsync(license, null);
             }
-            public void ActivateAsync(byte[] e, object x)
+            public void ActivateAsync(byte[] license, object userState)
             {
                 if (this.activateCompletedCallback == null)
                 {
                     this.activateCompletedCallback = new System.Threading.SendOrPostCallback(this.OnActivateCompleted);
                 }
-                string by = LicenseChecker.DecodeString(4652);
-                this.InvokeAsync(by, new object[]
+                this.InvokeAsync(LicenseChecker.DecodeString(4652), new object[]
 				{
-					e
-				}, this.activateCompletedCallback, x);
+					license
+				}, this.activateCompletedCallback, userState);
             }
-            private void OnActivateCompleted(object e)
+            private void OnActivateCompleted(object arg)
             {
                 if (this.activateCompleted != null)
                 {
-                    System.Web.Services.Protocols.InvokeCompletedEventArgs invokeCompletedEventArgs = (System.Web.Services.Protocols.InvokeCompletedEventArgs)e;
+                    System.Web.Services.Protocols.InvokeCompletedEventArgs invokeCompletedEventArgs = (System.Web.Services.Protocols.InvokeCompletedEventArgs)arg;
                     this.activateCompleted(this, new HardwareIdentifier.ActivateCompletedEventArgs(invokeCompletedEventArgs.Results, invokeCompletedEventArgs.Error, invokeCompletedEventArgs.Cancelled, invokeCompletedEventArgs.UserState));
                 }
             }
-            public void CancelActivation(object e)
+            public void CancelActivation(object userState)
             {
-                this.CancelAsync(e);
+                this.CancelAsync(userState);
             }
         }
         [DebuggerStepThrough]
@@ -426,9 +423,9 @@ namespace Licensing
         internal class ActivateCompletedEventArgs : AsyncCompletedEventArgs
         {
             private object[] activateResults;
-            internal ActivateCompletedEventArgs(object[] e, Exception x, bool y, object @as) : base(x, y, @as)
+            internal ActivateCompletedEventArgs(object[] results, Exception exception, bool cancelled, object userState) : base(exception, cancelled, userState)
             {
-                this.activateResults = e;
+                this.activateResults = results;
             }
             public byte[] Result()
             {
