@@ -120,8 +120,7 @@ internal partial class HardwareIdentifier : LicenseProvider
     /// </summary>
     internal static uint TryWriteAlternateStream (string path, string streamName, string content){
         try {
-          uint written=WriteAlternateStream (content, path, streamName);
-          return written;
+          return WriteAlternateStream (content, path, streamName);
         } catch { return 0;}
     }
     /// <summary>
